@@ -8,17 +8,10 @@ using Xunit;
 
 public class GameBridgeTests
 {
-    private static string NewFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "dalletec-game-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     [Fact]
     public void LocalLoginStartsTheGameInSystemWithoutARelay()
     {
-        string root = NewFolder();
+        string root = LauncherRunTests.NewFolder();
         try
         {
             string system = Path.Combine(root, "system");
@@ -37,7 +30,7 @@ public class GameBridgeTests
     [Fact]
     public void MissingGameIsReportedBeforeAnythingStarts()
     {
-        string root = NewFolder();
+        string root = LauncherRunTests.NewFolder();
         try
         {
             IOException error = Assert.Throws<IOException>(() => GameBridge.Run(root));
@@ -67,7 +60,7 @@ public class GameBridgeTests
         try
         {
             // The remote side answers every line it gets on each connection.
-            Task.Run(delegate
+            _ = Task.Run(delegate
             {
                 while (true)
                 {

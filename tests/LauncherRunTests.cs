@@ -18,9 +18,9 @@ public class LauncherRunTests
         return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false });
     }
 
-    private static string NewFolder()
+    internal static string NewFolder()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "dalletec-run-" + Guid.NewGuid().ToString("N"));
+        string folder = Path.Combine(Path.GetTempPath(), "dalletec-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
     }

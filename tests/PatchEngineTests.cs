@@ -19,7 +19,7 @@ public sealed class PatchEngineTests : IDisposable
 
     public PatchEngineTests()
     {
-        folder = Path.Combine(Path.GetTempPath(), "dalletec-patch-" + Guid.NewGuid().ToString("N"));
+        folder = LauncherRunTests.NewFolder();
         published = Path.Combine(folder, "published");
         client = Path.Combine(folder, "client");
         Directory.CreateDirectory(Path.Combine(published, "system"));
