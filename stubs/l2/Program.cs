@@ -1,7 +1,7 @@
 // STAND-IN: not the game client. The real system/l2.exe is a host program that can't be had
 // here; this small console program takes its place so that the launcher's game start and login
-// relay run. It connects to the login port on loopback, sends one line, and writes the line that comes back
-// to its standard output and to l2-standin.log in its working folder.
+// relay run. It connects to the login port on loopback, sends one line, and writes the line that
+// comes back to its standard output and to l2-standin.log in its working folder.
 using System;
 using System.IO;
 using System.Net.Sockets;
