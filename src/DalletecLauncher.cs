@@ -86,7 +86,7 @@ internal sealed class LauncherForm : Form
             {
                 // Patching runs on a pool thread so the window stays responsive. Progress comes
                 // back through BeginInvoke.
-                PatchResult result = await Task.Run(Update);
+                PatchResult result = await Task.Run(UpdateGame);
                 version.Text = "เวอร์ชัน " + result.Version + "  •  " + (result.ChangedFiles == 0 ? "ไฟล์เกมเป็นเวอร์ชันล่าสุดแล้ว" : "อัปเดตแล้ว " + result.ChangedFiles + " ไฟล์");
                 release.Text = result.Message;
                 status.Text = "พร้อมเข้าเกม";
@@ -118,7 +118,7 @@ internal sealed class LauncherForm : Form
                 progress.Value = 0;
                 try
                 {
-                    string log = System.IO.Path.Combine(root, ".dalletec-updater", "updater.log");
+                    string log = Path.Combine(root, ".dalletec-updater", "updater.log");
                     // The log is emptied once it passes 1 MiB (1024 × 1024 bytes), so it never
                     // grows without bound.
                     if (File.Exists(log) && new FileInfo(log).Length > 1048576) File.WriteAllText(log, "");
@@ -134,17 +134,16 @@ internal sealed class LauncherForm : Form
         }
     }
 
-    private PatchResult Update()
+    private PatchResult UpdateGame()
     {
-        const string key = TrustedKey.Xml;
-        PatchEngine engine = new PatchEngine(root, "https://evvavik.example/patch/", key, false);
-        string working = System.IO.Path.Combine(root, ".dalletec-updater");
+        PatchEngine engine = new PatchEngine(root, "https://evvavik.example/patch/", TrustedKey.Xml, false);
+        string working = Path.Combine(root, ".dalletec-updater");
         // A working folder that is a junction or symlink is refused, so lock and update files
         // cannot be redirected elsewhere.
         Directory.CreateDirectory(working); if ((File.GetAttributes(working) & FileAttributes.ReparsePoint) != 0) throw new IOException("โฟลเดอร์อัปเดตไม่ถูกต้อง");
         // FileShare.None makes a second launcher fail to open this file. The lock is held until
         // engine.Update returns.
-        using (FileStream gate = new FileStream(System.IO.Path.Combine(working, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        using (FileStream gate = new FileStream(Path.Combine(working, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
         {
             engine.IsGameRunning = delegate { return Process.GetProcessesByName("l2").Length > 0; };
             // The form can be disposed while the pool thread still reports progress, and
@@ -165,7 +164,7 @@ internal static class LauncherProgram
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         // --check exits with 0 when system\l2.exe exists beside the launcher and 1 otherwise,
         // without opening a window.
-        if (args.Length == 1 && args[0] == "--check") return File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "system", "l2.exe")) ? 0 : 1;
+        if (args.Length == 1 && args[0] == "--check") return File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "system", "l2.exe")) ? 0 : 1;
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new LauncherForm());
