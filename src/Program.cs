@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Dalletec.Patching;
 
 /// Login relay: listens on the player's loopback port and bridges both
 /// directions to the public auth host. Only one launcher owns the mutex; the
@@ -64,8 +61,7 @@ internal sealed class LoginRelay : IDisposable
             }
             client.NoDelay = true;
             server.NoDelay = true;
-            WaitCallback pump = delegate { Pump(client, server); };
-            ThreadPool.QueueUserWorkItem(pump);
+            ThreadPool.QueueUserWorkItem(delegate { Pump(client, server); });
             // One direction runs on a pool thread, the other on this one; whichever side ends
             // first closes both sockets, which ends the other pump.
             Pump(server, client);
