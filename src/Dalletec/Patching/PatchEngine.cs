@@ -216,7 +216,7 @@ namespace Dalletec.Patching
             // The signature covers the raw payload bytes, so the manifest is parsed only after it
             // verifies.
             try { rsa.PersistKeyInCsp = false; rsa.FromXmlString(key); if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new InvalidDataException("ลายเซ็นแพตช์ไม่ถูกต้อง กรุณาลองใหม่หรือติดต่อแอดมิน"); }
-            finally { if (rsa != null) ((IDisposable)rsa).Dispose(); }
+            finally { rsa.Dispose(); }
             PatchManifest manifest = json.Deserialize<PatchManifest>(Encoding.UTF8.GetString(payload));
             if (manifest == null || manifest.schema != 1 || manifest.sequence < 1 || string.IsNullOrEmpty(manifest.version) || manifest.files == null || manifest.files.Length == 0 || manifest.files.Length > 5000) throw new InvalidDataException("Invalid patch manifest.");
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -337,7 +337,7 @@ namespace Dalletec.Patching
                     bool existed = File.Exists(target);
                     // File.Replace moves the old file into the backup folder in the same step as
                     // the swap; new files have no backup and are deleted on rollback.
-                    if (existed) System.IO.File.Replace(staged[file.path], target, backupFile, true);
+                    if (existed) File.Replace(staged[file.path], target, backupFile, true);
                     else File.Move(staged[file.path], target);
                     replaced.Add(new Applied { Target = target, Backup = backupFile, Existed = existed });
                     // The entry is recorded before this check, so a file that fails verification
