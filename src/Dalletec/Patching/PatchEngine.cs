@@ -71,7 +71,6 @@ namespace Dalletec.Patching
         private readonly string root;
         private readonly Uri origin;
         private readonly string key;
-        private readonly bool testTransport;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 4194304 };
         public Action<PatchProgress> Progress;
         public Func<bool> IsGameRunning;
@@ -83,7 +82,6 @@ namespace Dalletec.Patching
             root = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             origin = new Uri(endpoint.TrimEnd('/') + "/");
             key = publicKey;
-            testTransport = localTestOnly;
             // Plain HTTP is accepted only for a loopback endpoint in local test mode; any other
             // non-HTTPS origin fails here, before any directory is created.
             if (origin.Scheme != "https" && !(localTestOnly && origin.IsLoopback && origin.Scheme == "http")) throw new InvalidDataException("HTTPS is required.");
@@ -228,15 +226,15 @@ namespace Dalletec.Patching
                 // Paths are compared case-insensitively, so two entries differing only in case
                 // count as duplicates; a file of size zero carries an empty chunk list.
                 if (!seen.Add(file.path) || !IsHash(file.hash) || file.size < 0 || file.size > 2147483648L || file.chunks == null || file.chunks.Length > 256) throw new InvalidDataException("Invalid file entry.");
-                long total2 = 0;
+                long chunkTotal = 0;
                 foreach (var chunk in file.chunks)
                 {
                     // Each chunk is 1 to 8 MiB, and 256 chunks at most caps a file at 2 GiB,
                     // matching the size limit on the line above.
                     if (chunk == null || !IsHash(chunk.hash) || chunk.size < 1 || chunk.size > ChunkSize) throw new InvalidDataException("Invalid chunk entry.");
-                    total2 += chunk.size;
+                    chunkTotal += chunk.size;
                 }
-                if (total2 != file.size) throw new InvalidDataException("Chunk size mismatch.");
+                if (chunkTotal != file.size) throw new InvalidDataException("Chunk size mismatch.");
                 total += file.size;
             }
             // The whole manifest is capped at 16 GiB, counting every listed file, not just the
